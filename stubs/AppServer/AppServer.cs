@@ -8,7 +8,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Threading;
 using System.Xml;
 
@@ -42,6 +44,10 @@ namespace AppServer
                 operation.Behaviors.Add(new ObjectArraySerializerBehavior(operation));
             }
             host.Open();
+            foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers)
+            {
+                dispatcher.ErrorHandlers.Add(new FaultReply());
+            }
             Console.WriteLine("AppServer listening on " + address);
             Thread.Sleep(Timeout.Infinite);
         }
@@ -57,6 +63,25 @@ namespace AppServer
             {
                 knownTypes.Add(typeof(object[]));
                 return base.CreateSerializer(type, name, ns, knownTypes);
+            }
+        }
+
+        /// <summary>
+        /// Mono answers an exception with an internal-error fault that lacks RelatesTo, which the client
+        /// never matches to its request; this sends the exception's message as the fault's reason, related
+        /// to the request.
+        /// </summary>
+        class FaultReply : IErrorHandler
+        {
+            public bool HandleError(Exception error)
+            {
+                return true;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                fault = Message.CreateMessage(version, new FaultCode("Sender"), error.Message, null);
+                fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;
             }
         }
 

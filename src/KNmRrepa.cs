@@ -8,9 +8,10 @@ namespace KNmRrepaBD
 {
     /// <summary>
     /// COM-visible wrapper over a WCF session channel. Every service fault, lost connection,
-    /// timeout or other error reaches the COM caller as a COMException. Only AS_ApplyUpdates,
-    /// AS_GetRecords and EjecutarSQL retry after a timeout, and those plus AS_DataRequest,
-    /// AS_GetProviderNames, AS_GetParams and AS_RowRequest retry after a lost connection.
+    /// timeout or other error reaches the COM caller as a COMException. Only AS_GetRecords retries
+    /// after a timeout, and it plus AS_DataRequest, AS_GetProviderNames, AS_GetParams and
+    /// AS_RowRequest retry after a lost connection. AS_ApplyUpdates and EjecutarSQL rebuild the
+    /// session after either but do not resend, because the server may already have run the call.
     /// </summary>
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [Guid("FD7273DA-88C9-47C3-B80A-835F75121810")]
@@ -39,8 +40,8 @@ namespace KNmRrepaBD
             // Set_Appserver must have run before any retry path is reached.
             Set_Appserver(g_valueA, g_valueB);
             // Replays the login with the input kept from the last ProgramLogin call. A return of 1
-            // is treated as a failed login, and the text returned by the server becomes the
-            // exception message, so the retry in the caller never runs.
+            // is a refused login or a lost connection, and its text becomes the exception message,
+            // so the retry in the caller never runs.
             if (ProgramLogin(g_data_in, out g_data_out,out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -57,8 +58,11 @@ namespace KNmRrepaBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Replaces the channel without closing the previous one; Dispose only acts on the
-            // channel held at that moment.
+            // The previous channel, often broken when a reconnect gets here, is aborted.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IReportService>(valueA, valueB).Channel;
         }
 
@@ -93,19 +97,17 @@ namespace KNmRrepaBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
-                // The retry runs outside this try, so a second failure escapes as the raw WCF
-                // exception, not as a COMException.
+                // The delta is not resent: the server may have applied it before the connection
+                // dropped or the call timed out.
                 InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return result == null ? DBNull.Value : result;
+                throw new COMException(ex.GetType().FullName + Message);
             }
-            catch (TimeoutException )
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return result == null ? DBNull.Value : result;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -329,13 +331,13 @@ namespace KNmRrepaBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -536,25 +538,17 @@ namespace KNmRrepaBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
-                // The retry resends the same SQL input. A command that already ran on the server
-                // before the connection dropped may therefore run twice.
+                // The SQL input is not resent: a command that already ran on the server before
+                // the connection dropped or the call timed out would run twice.
                 InicializaServer();
-                object[] _pDataIN = (Object[])pDataIN;
-                object[] _pDataOUT;
-                int result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
-                pDataOUT = _pDataOUT;
-                return result;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] _pDataIN = (Object[])pDataIN;
-                object[] _pDataOUT;
-                int result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
-                pDataOUT = _pDataOUT;
-                return result;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -180,17 +180,31 @@ namespace KNmRrepaBD.Tests
             KNmRrepa repa = Connect(own);
             Sql(repa, "SELECT 1");
 
+            // EjecutarSQL and AS_ApplyUpdates log in again but do not resend, as the server may
+            // already have run them.
             own.Restart();
-            Assert.Equal(new object[] { 42L }, Assert.Single(Sql(repa, "SELECT 40 + @p1", 2)));
+            var ex = Assert.Throws<COMException>(() => repa.EjecutarSQL(new object[] { "INSERT INTO SALIDAS VALUES ('A', 'B')" }, out _, out _));
+            Assert.Contains("ingrese nuevamente", ex.Message);
+            Assert.Empty(Sql(repa, "SELECT * FROM SALIDAS"));
 
             own.Restart();
             object parameters = 7, owner = null;
+            Assert.Throws<COMException>(() => ((IAppServer)repa).AS_ApplyUpdates("SALIDAS", new object[] { new object[] { "A", "B" } }, 0, out _, ref owner));
+            Assert.Empty(Sql(repa, "SELECT * FROM SALIDAS"));
+
+            own.Restart();
             var rows = (object[])((IAppServer)repa).AS_GetRecords("SALIDAS", -1, out _, 0, "SELECT @p1", ref parameters, ref owner);
             Assert.Equal(new object[] { 7L }, Assert.Single(rows));
 
             own.Restart();
-            var ex = Assert.Throws<COMException>(() => repa.BuscarFechaServidor());
+            ex = Assert.Throws<COMException>(() => repa.BuscarFechaServidor());
             Assert.Contains("ingrese nuevamente", ex.Message);
+
+            // With no server, the replayed login fails and so does the call, as a COMException.
+            own.Dispose();
+            Assert.Throws<COMException>(() => ((IAppServer)repa).AS_GetProviderNames());
+            Assert.Equal(1, repa.ProgramLogin(new object[] { "ana", "secreto" }, out _, out string error));
+            Assert.NotEmpty(error);
         }
 
         [Fact]

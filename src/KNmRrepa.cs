@@ -38,7 +38,7 @@ namespace KNmRrepaBD
         {
             // Rebuilds the channel from the values stored by the last Set_Appserver call, so
             // Set_Appserver must have run before any retry path is reached.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // Replays the login with the input kept from the last ProgramLogin call. A return of 1
             // is a refused login or a lost connection, and its text becomes the exception message,
             // so the retry in the caller never runs.
@@ -48,16 +48,16 @@ namespace KNmRrepaBD
             }
         }
 
-        String g_valueA;
-        String g_valueB;
+        String g_host;
+        String g_port;
 
         /// <summary>
         /// Inicializa el Server
         /// </summary>
         public void Set_Appserver(String valueA, String valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
             // The previous channel, often broken when a reconnect gets here, is aborted.
             if (com != null)
             {
@@ -319,9 +319,9 @@ namespace KNmRrepaBD
                 g_data_in = p_data_in;
                 Object[] _p_data_in = (Object[])p_data_in;
                 Object[] _p_data_out;
-                int re = com.ProgramLogin(_p_data_in, out _p_data_out, out p_txtError);
+                int result = com.ProgramLogin(_p_data_in, out _p_data_out, out p_txtError);
                 p_data_out = _p_data_out;
-                return re;
+                return result;
             }
             catch (FaultException ex)
             {

@@ -130,7 +130,7 @@ namespace KNmRrepaBD
             }
             object[] _params;
             // A single non-array value is wrapped in a one-element array, e.g. 5 becomes { 5 }.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 _params = (object[])Params;
             }
@@ -478,8 +478,7 @@ namespace KNmRrepaBD
             try
             {
                 object[] _pDataIN = (Object[])pDataIN;
-                int result = com.GenerarRMT(_pDataIN);
-                return result;
+                return com.GenerarRMT(_pDataIN);
             }
             catch (FaultException ex)
             {
